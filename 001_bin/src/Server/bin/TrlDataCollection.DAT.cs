@@ -10,7 +10,7 @@ namespace TrlDataCollection.DAT
     /// <summary>
     /// 主檔類別(Main)
     /// </summary>
-    public partial class TrlDataCollectionDat02
+    public partial class TrlDataCollectionDat02 : DATBase
     {
         /// <summary>
         /// 抓異動主檔Table control
