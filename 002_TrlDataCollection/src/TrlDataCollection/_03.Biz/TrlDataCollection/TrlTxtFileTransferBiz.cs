@@ -32,7 +32,7 @@ namespace TrlDataCollection.Biz
 
 
             #region　【準備工作】
-            string _sDataPathWrite = sDataPathWrite + "\\" + _FilePath_Write_DataPath;
+            string _sDataPathWrite = sDataPathWrite + Path.DirectorySeparatorChar + _FilePath_Write_DataPath;
 
             if (!Directory.Exists(sDataPathWrite))
             {
@@ -40,7 +40,7 @@ namespace TrlDataCollection.Biz
             }
 
             //清空寫入目的地的目錄
-            String[] files = Directory.GetFiles(sDataPathWrite + "\\");
+            String[] files = Directory.GetFiles(sDataPathWrite + Path.DirectorySeparatorChar);
             foreach (var file in files)
             {
                 File.Delete(file);
@@ -58,14 +58,14 @@ namespace TrlDataCollection.Biz
                 #region　【Step1.　All　Txt》XCopy　》movefile　＼D：－－》D：＼】
 
                 // Process the list of files found in the directory.
-                arr = Directory.GetFiles(sDataPathRead + "\\", "Trl*.txt"); //只抓Trl開頭的txt檔案
+                arr = Directory.GetFiles(sDataPathRead + Path.DirectorySeparatorChar, "Trl*.txt"); //只抓Trl開頭的txt檔案
                 Console.WriteLine("txt檔共有{0}個.", arr.Length);//這裡印出有幾個txt檔在資料夾裡面
 
                 //將 Trl 檔案轉移至寫入路徑（本作業取入來源路徑） 
                 foreach (String fileName in arr)
                 {
-                    _File = fileName.Replace(sDataPathRead + "\\", "");     //目標檔案名稱
-                    File.Copy(fileName, _sDataPathWrite + "\\" + _File, true); //資料替代方式
+                    _File = fileName.Replace(sDataPathRead + Path.DirectorySeparatorChar, "");     //目標檔案名稱
+                    File.Copy(fileName, _sDataPathWrite + Path.DirectorySeparatorChar + _File, true); //資料替代方式
                 }
                 #endregion
 
@@ -73,15 +73,15 @@ namespace TrlDataCollection.Biz
 
 
                 // Process the list of files found in the directory.
-                arr_new = Directory.GetFiles(sDataPathWrite + "\\" , "Trl*.txt");
+                arr_new = Directory.GetFiles(sDataPathWrite + Path.DirectorySeparatorChar , "Trl*.txt");
 
                 foreach (String fileName in arr_new)
                 {
                     //取得文件路徑裡的檔名前25碼
-                    _Read_acpTrlAbsenceNo = fileName.Replace(sDataPathWrite + "\\", "").Substring(0, 25);
+                    _Read_acpTrlAbsenceNo = fileName.Replace(sDataPathWrite + Path.DirectorySeparatorChar, "").Substring(0, 25);
 
                     //取得-黏貼 -update  完整時間  共15碼
-                    _Write_acpTrlAbsenceNo = fileName.Replace(sDataPathWrite + "\\" + _Read_acpTrlAbsenceNo, "").Replace(".txt", "");
+                    _Write_acpTrlAbsenceNo = fileName.Replace(sDataPathWrite + Path.DirectorySeparatorChar + _Read_acpTrlAbsenceNo, "").Replace(".txt", "");
 
                     //取得-黏貼 -update 年月日  共7碼
                     _Write_acpTrlAbsenceNo = _Write_acpTrlAbsenceNo.Substring(1, _Write_acpTrlAbsenceNo.Length - 3);
@@ -93,7 +93,7 @@ namespace TrlDataCollection.Biz
                     else
                     {
                         //取得-黏貼 -update  完整時間  共15碼
-                        _acpTrlAbsenceNo = Hashing[_Read_acpTrlAbsenceNo].Replace(sDataPathWrite + "\\" + _Read_acpTrlAbsenceNo, "").Replace(".txt", "");
+                        _acpTrlAbsenceNo = Hashing[_Read_acpTrlAbsenceNo].Replace(sDataPathWrite + Path.DirectorySeparatorChar + _Read_acpTrlAbsenceNo, "").Replace(".txt", "");
                         //取得-黏貼 -update 年月日  共7碼
                         _acpTrlAbsenceNo = _acpTrlAbsenceNo.Substring(1, _acpTrlAbsenceNo.Length - 3);
 
@@ -315,9 +315,9 @@ namespace TrlDataCollection.Biz
             tmpDataRow["acdTrlYear"] = StrFun.atoi(_acdTrlYear);
             tmpDataRow["acdTrlMonth"] = StrFun.atoi(_acdTrlMonth);
             tmpDataRow["acdTrlDay"] = StrFun.atoi(_acdTrlDay);
-            tmpDataRow["acdTrlAddress"] = StrFun.atoi(_acdTrlAddress);
+            tmpDataRow["acdTrlAddress"] = _acdTrlAddress;
             tmpDataRow["acdTrlDesc"] = _acdTrlDesc;
-            tmpDataRow["acdTrlTAir"] = _acdTrlTAir;
+            tmpDataRow["acdTrlTAir"] = StrFun.atof(_acdTrlTAir);
             tmpDataRow["acdTrlTBoats"] = StrFun.atof(_acdTrlTBoats);
             tmpDataRow["acdTrlTRail"] = StrFun.atof(_acdTrlTRail);
             tmpDataRow["acdTrlLivingCost"] = StrFun.atof(_acdTrlLivingCost);
