@@ -17,7 +17,7 @@ namespace TrlDataCollection.Tests
     static class Trl
     {
         public static readonly string WebRoot = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
-            "../../../../003_TrlDataCollection/src/Telratro/TrlDataCollection"));
+            "../../../../src/TrlDataCollection"));
         static readonly Encoding Big5 = Encoding.GetEncoding(950);
 
         public static string Setting(string key)
