@@ -22,9 +22,9 @@ namespace TrlDataCollection.Biz
             tmpConnectionTxt = ConnectionTxt;
 
             string[] arr, arr_new;
-            Dictionary<string, string> Hashing = new Dictionary<string, string>();
-            string _acpTrlAbsenceNo = "";
-            string _Write_acpTrlAbsenceNo = "";
+            Dictionary<string, string> latestFiles = new Dictionary<string, string>();
+            string _Latest_updatetime = "";
+            string _Write_updatetime = "";
             string _Read_acpTrlAbsenceNo = "";
 
             string _FilePath_Write_DataPath = "";
@@ -81,27 +81,27 @@ namespace TrlDataCollection.Biz
                     _Read_acpTrlAbsenceNo = fileName.Replace(sDataPathWrite + Path.DirectorySeparatorChar, "").Substring(0, 25);
 
                     //取得-黏貼 -update  完整時間  共15碼
-                    _Write_acpTrlAbsenceNo = fileName.Replace(sDataPathWrite + Path.DirectorySeparatorChar + _Read_acpTrlAbsenceNo, "").Replace(".txt", "");
+                    _Write_updatetime = fileName.Replace(sDataPathWrite + Path.DirectorySeparatorChar + _Read_acpTrlAbsenceNo, "").Replace(".txt", "");
 
                     //取得-黏貼 -update 年月日  共7碼
-                    _Write_acpTrlAbsenceNo = _Write_acpTrlAbsenceNo.Substring(1, _Write_acpTrlAbsenceNo.Length - 3);
+                    _Write_updatetime = _Write_updatetime.Substring(1, _Write_updatetime.Length - 3);
 
-                    if (!Hashing.ContainsKey(_Read_acpTrlAbsenceNo))
+                    if (!latestFiles.ContainsKey(_Read_acpTrlAbsenceNo))
                     {
-                        Hashing.Add(_Read_acpTrlAbsenceNo, fileName);
+                        latestFiles.Add(_Read_acpTrlAbsenceNo, fileName);
                     }
                     else
                     {
                         //取得-黏貼 -update  完整時間  共15碼
-                        _acpTrlAbsenceNo = Hashing[_Read_acpTrlAbsenceNo].Replace(sDataPathWrite + Path.DirectorySeparatorChar + _Read_acpTrlAbsenceNo, "").Replace(".txt", "");
+                        _Latest_updatetime = latestFiles[_Read_acpTrlAbsenceNo].Replace(sDataPathWrite + Path.DirectorySeparatorChar + _Read_acpTrlAbsenceNo, "").Replace(".txt", "");
                         //取得-黏貼 -update 年月日  共7碼
-                        _acpTrlAbsenceNo = _acpTrlAbsenceNo.Substring(1, _acpTrlAbsenceNo.Length - 3);
+                        _Latest_updatetime = _Latest_updatetime.Substring(1, _Latest_updatetime.Length - 3);
 
                         //目的.取"修改日期"最大值---移除小的  >> 保留最後修改(最大日期)
-                        if (TransferDatatime(_Write_acpTrlAbsenceNo) > TransferDatatime(_acpTrlAbsenceNo))
+                        if (TransferDatatime(_Write_updatetime) > TransferDatatime(_Latest_updatetime))
                         {
-                            Hashing.Remove(_Read_acpTrlAbsenceNo);
-                            Hashing.Add(_Read_acpTrlAbsenceNo, fileName);
+                            latestFiles.Remove(_Read_acpTrlAbsenceNo);
+                            latestFiles.Add(_Read_acpTrlAbsenceNo, fileName);
                         }
 
                     }
@@ -118,7 +118,7 @@ namespace TrlDataCollection.Biz
 
 
                 //[修改日期]--最後資料才讀取，以避免重複傳送
-                foreach (KeyValuePair<string, string> kvp in Hashing)
+                foreach (KeyValuePair<string, string> kvp in latestFiles)
                 {
                     ReadLine(kvp.Value, ref tmpDT_TrlDataMain, ref tmpDT_TrlDomesticDtl, ref tmpDT_TrlForeignDtl);
                 }
@@ -152,8 +152,7 @@ namespace TrlDataCollection.Biz
 
         private static DateTime TransferDatatime(string sDt)//由1030103100700 轉成 2014/01/03 10:07:00
         {
-            string sDate = "";
-            sDate =  (1911 + StrFun.atoi(sDt.Substring(0, 3))).ToString()+"/"
+            string sDate = (1911 + StrFun.atoi(sDt.Substring(0, 3))).ToString()+"/"
                     +sDt.Substring(3, 2)+"/"
                     +sDt.Substring(5, 2) +" "
                     +sDt.Substring(7, 2)+":"
@@ -339,9 +338,9 @@ namespace TrlDataCollection.Biz
                 {
                     if (tmpDT_TrlDataMain.Rows.Count > 0)
                     {
-                        foreach (DataRow tmpDR_TrlInsKind in tmpDT_TrlDataMain.Rows)
+                        foreach (DataRow tmpDataRow in tmpDT_TrlDataMain.Rows)
                         {
-                            new TrlDataCollectionBiz01().Delete_Table(tmpConnectionTxt,"Z_TrlDataMain",tmpDR_TrlInsKind["acpTrlAbsenceNo"].ToString());
+                            new TrlDataCollectionBiz01().Delete_Table(tmpConnectionTxt,"Z_TrlDataMain",tmpDataRow["acpTrlAbsenceNo"].ToString());
                         }
 
                         //更新後日期才會更新
@@ -353,9 +352,9 @@ namespace TrlDataCollection.Biz
 
                     if (tmpDT_TrlDomesticDtl.Rows.Count > 0)
                     {
-                        foreach (DataRow tmpDR_TrlInsKind in tmpDT_TrlDomesticDtl.Rows)
+                        foreach (DataRow tmpDataRow in tmpDT_TrlDomesticDtl.Rows)
                         {
-                            new TrlDataCollectionBiz01().Delete_Table(tmpConnectionTxt, "Z_TrlDomesticDtl", tmpDR_TrlInsKind["acpTrlAbsenceNo"].ToString());
+                            new TrlDataCollectionBiz01().Delete_Table(tmpConnectionTxt, "Z_TrlDomesticDtl", tmpDataRow["acpTrlAbsenceNo"].ToString());
                         }
 
                         //更新後日期才會更新
@@ -366,9 +365,9 @@ namespace TrlDataCollection.Biz
                     }
                     if (tmpDT_TrlForeignDtl.Rows.Count > 0)
                     {
-                        foreach (DataRow tmpDR_TrlInsKind in tmpDT_TrlForeignDtl.Rows)
+                        foreach (DataRow tmpDataRow in tmpDT_TrlForeignDtl.Rows)
                         {
-                            new TrlDataCollectionBiz01().Delete_Table(tmpConnectionTxt, "Z_TrlForeignDtl", tmpDR_TrlInsKind["acpTrlAbsenceNo"].ToString());
+                            new TrlDataCollectionBiz01().Delete_Table(tmpConnectionTxt, "Z_TrlForeignDtl", tmpDataRow["acpTrlAbsenceNo"].ToString());
                         }
                         //更新後日期才會更新
                         DataSet tmpDataSet = new DataSet();
