@@ -9,9 +9,7 @@ namespace TrlDataCollection.Biz
     {
         public string getSubBankName(string tmpbankSubNo, string tmpConnectionTxt)
         {
-            string returnValue = "";
-
-            return returnValue;
+            return "";
         }
 
         public DataTable getTrlDataMain_Field(string tmpConnectionTxt)

@@ -136,9 +136,9 @@ namespace TrlDataCollection.DAT
             sqlTransaction = tmpConnection.BeginTransaction();
             try
             {
-                System.Data.DataTable theTable = getDatatable(tmpSQL,
-                                             ref tmpConnection,
-                                             sqlTransaction, sqlParams);
+                getDatatable(tmpSQL,
+                             ref tmpConnection,
+                             sqlTransaction, sqlParams);
                 sqlTransaction.Commit();
             }
             catch (Exception)
@@ -178,7 +178,6 @@ namespace TrlDataCollection.DAT
 
                 sqlBulkCopy.SqlRowsCopied +=
                     new SqlRowsCopiedEventHandler(OnSqlRowsCopied);
-                string tryStr = "";
                 foreach (DataTable rtnTemp in tmpDataSet.Tables)
                 {
                     sqlBulkCopy.DestinationTableName = rtnTemp.TableName;
@@ -190,7 +189,6 @@ namespace TrlDataCollection.DAT
                     }
 
                     sqlBulkCopy.WriteToServer(rtnTemp);        //rtnTemp 欄位名稱要同DB欄位名稱
-                    tryStr += (tryStr == "" ? "" : ",") + rtnTemp.TableName + ":" + rtnTemp.Rows.Count.ToString();
                 }
 
                 sqlTransaction.Commit();

@@ -39,7 +39,7 @@ namespace TrlDataCollection
                         String modeString = arrayMode.Where(x => x.Contains("mod")).FirstOrDefault() ?? "";
                         if (modeString.Length > 0)
                         {
-                            Mod = modeString.Split('=')[1].ToString();
+                            Mod = modeString.Split('=')[1];
                         }
                     }
                 }
